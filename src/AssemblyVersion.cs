@@ -1,5 +1,7 @@
 using System.Reflection;
 
+[assembly: AssemblyVersion(AssemblyVersion.ProductVersion)]
+
 /// <summary>
 /// Holds the product version as a compile-time constant.
 /// </summary>
