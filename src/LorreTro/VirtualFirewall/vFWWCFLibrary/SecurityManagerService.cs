@@ -337,9 +337,9 @@ namespace LorreTro.VirtualFirewall.vFWWCFLibrary
             else
                 respScanResult = RulesManagementAPI.PerformAVAction(targetId, avCommand, aExtensionsForScan);
 
-            // A null reply is mapped to -1, which matches neither Running nor Paused. A reply that
-            // is not a VFAVState name throws here.
-            RulesManagementAPI.VFAVState vfAvState = respScanResult != null
+            // A null or empty reply is mapped to -1, which matches neither Running nor Paused. A
+            // reply that is not a VFAVState name throws here.
+            RulesManagementAPI.VFAVState vfAvState = !String.IsNullOrEmpty(respScanResult)
                                                           ? (RulesManagementAPI.VFAVState)Enum.Parse(typeof(RulesManagementAPI.VFAVState), respScanResult)
                                                           : (RulesManagementAPI.VFAVState)(-1);
 
