@@ -26,8 +26,7 @@ namespace LorreTro.VirtualFirewall.vFWWCFLibrary
         {
             // Guid.Empty as the rule id means no filter on rule, so every rule of the given VM is
             // returned.
-            var rules = RulesManagementAPI.GetRules(vmId, Guid.Empty);
-            return rules;
+            return RulesManagementAPI.GetRules(vmId, Guid.Empty);
         }
 
         /// <summary>
@@ -39,8 +38,7 @@ namespace LorreTro.VirtualFirewall.vFWWCFLibrary
         {
             // Guid.Empty as the VM id means any VM. FirstOrDefault yields null when no rule has
             // this id, and WCF sends that null to the client.
-            var rule = RulesManagementAPI.GetRules(Guid.Empty, ruleId).FirstOrDefault();
-            return rule;
+            return RulesManagementAPI.GetRules(Guid.Empty, ruleId).FirstOrDefault();
         }
 
         /// <summary>
@@ -132,8 +130,7 @@ namespace LorreTro.VirtualFirewall.vFWWCFLibrary
         /// <returns>Filtering log.</returns>
         public IEnumerable<VFWEvent> GetFilteringLog(Guid vmId)
         {
-            var vfwEvents = RulesManagementAPI.GetLogEvents(vmId);
-            return vfwEvents;
+            return RulesManagementAPI.GetLogEvents(vmId);
         }
 
         /// <summary>
