@@ -302,12 +302,12 @@ namespace LorreTro.VirtualFirewall.vFWWCFLibrary
                 throw new ArgumentException("VMId or HVId required to process command");
             }
 
-            string assembly = Assembly.GetExecutingAssembly().Location;
-            string dir = Path.GetDirectoryName(assembly);
+            string path = Assembly.GetExecutingAssembly().Location;
+            string dir = Path.GetDirectoryName(path);
             // Configuration.xml is read from the folder of this assembly, not from the process
             // working directory, and it is re-read on every call.
-            assembly = Path.Combine(dir, "Configuration.xml");
-            SecurityManagerConfiguration configuration = ConfigHelper.GetSecurityManagerConfiguration(assembly);
+            path = Path.Combine(dir, "Configuration.xml");
+            SecurityManagerConfiguration configuration = ConfigHelper.GetSecurityManagerConfiguration(path);
 
             string strExtensionsForScan = configuration["ExtensionsForScan"];
             string strScanAll = configuration["ScanAll"];
