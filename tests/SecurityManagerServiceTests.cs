@@ -12,7 +12,7 @@ using Xunit;
 namespace LorreTro.Tests
 {
     /// <summary>
-    /// Each job of the service, called over WCF on the host started as the README starts it.
+    /// Each operation of the service, called over WCF on the host started as the README starts it.
     /// </summary>
     public class SecurityManagerServiceTests : IClassFixture<HostFixture>
     {
